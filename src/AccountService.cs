@@ -784,9 +784,9 @@ namespace WebApi.Services
         {
             // remove old inactive refresh tokens from account
             
-            _context.RefreshTokens.Where(m => m.AccountId == account.Id).ToList().RemoveAll(x =>
+            _context.RefreshTokens.RemoveRange(_context.RefreshTokens.Where(m => m.AccountId == account.Id).ToList().Where(x =>
                 !x.IsActive &&
-                x.Created.Value.AddDays(_appSettings.RefreshTokenTTL) <= DateTime.UtcNow);
+                x.Created.Value.AddDays(_appSettings.RefreshTokenTTL) <= DateTime.UtcNow));
         }
 
         private string randomTokenString(int n)  // Reset Token Generation

@@ -1,4 +1,5 @@
 using System.Net.Mail;
+using System.Net.Mime;
 using Microsoft.Extensions.Options;
 using WebApi.Entities;
 using WebApi.Helpers;
@@ -20,8 +21,10 @@ namespace WebApi.Services
             try
             {
                 using (var client = new SmtpClient(_appSettings.SmtpHost, _appSettings.SmtpPort))
+                using (var mail = new MailMessage(_appSettings.EmailFrom, emailModel.To, emailModel.Subject, emailModel.Body))
                 {
-                    client.Send(_appSettings.EmailFrom, emailModel.To, emailModel.Subject, emailModel.Body);
+                    mail.BodyTransferEncoding = TransferEncoding.EightBit;
+                    client.Send(mail);
                 }
                 return true;
             }

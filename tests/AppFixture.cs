@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -10,36 +11,77 @@ using WebApi.Helpers;
 namespace UserAuthApi.Tests;
 
 /// <summary>
-/// The app started in-process on a temporary SQLite database, its SMS gateway pointed at a listener here.
+/// The app started in-process on a temporary SQLite database, its SMS gateway and SMTP server
+/// pointed at listeners here; the first account registered, the Admin, is signed in.
 /// </summary>
 public class AppFixture : IDisposable
 {
-    private readonly HttpListener _listener = new HttpListener();
+    public const string AdminPhone = "5550000001";
+    private readonly HttpListener _sms = new HttpListener();
+    private readonly TcpListener _smtp = new TcpListener(IPAddress.Loopback, 0);
     private readonly string _dbPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
     public readonly ConcurrentDictionary<string, string> LastSms = new ConcurrentDictionary<string, string>();
+    public readonly ConcurrentQueue<string> Mails = new ConcurrentQueue<string>();
     public readonly WebApplicationFactory<Program> Factory;
+    public readonly string AdminJwt;
 
     public AppFixture()
     {
+        _smtp.Start();
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                var sms = JsonDocument.Parse(context.Request.InputStream).RootElement;
-                LastSms[sms.GetProperty("phone").GetString()] = sms.GetProperty("message").GetString();
-                context.Response.Close();
-            }
-        });
+        _sms.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _sms.Start();
+        Task.Run(serveSms);
+        Task.Run(serveSmtp);
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
             .UseSetting("ConnectionStrings:Default", "Data Source=" + _dbPath)
-            .UseSetting("AppSettings:SmsGatewayUrl", $"http://127.0.0.1:{port}/sms"));
+            .UseSetting("AppSettings:SmsGatewayUrl", $"http://127.0.0.1:{port}/sms")
+            .UseSetting("AppSettings:SmtpPort", ((IPEndPoint)_smtp.LocalEndpoint).Port.ToString()));
+        var client = Factory.CreateClient();
+        client.PostAsJsonAsync("/api/accounts/register", new { userName = AdminPhone }).Result.EnsureSuccessStatusCode();
+        var login = client.PostAsJsonAsync("/api/accounts/authenticate", new { userName = AdminPhone, password = Password(AdminPhone) }).Result;
+        AdminJwt = JsonDocument.Parse(login.Content.ReadAsStringAsync().Result).RootElement.GetProperty("data").GetProperty("jwtToken").GetString();
+    }
+
+    private async Task serveSms()
+    {
+        while (_sms.IsListening)
+        {
+            var context = await _sms.GetContextAsync();
+            var sms = JsonDocument.Parse(context.Request.InputStream).RootElement;
+            LastSms[sms.GetProperty("phone").GetString()] = sms.GetProperty("message").GetString();
+            context.Response.Close();
+        }
+    }
+
+    private async Task serveSmtp()
+    {
+        while (true)
+        {
+            using var connection = await _smtp.AcceptTcpClientAsync();
+            var reader = new StreamReader(connection.GetStream());
+            var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            await writer.WriteLineAsync("220 test");
+            string line;
+            while ((line = await reader.ReadLineAsync()) != null && line != "QUIT")
+            {
+                if (line == "DATA")
+                {
+                    await writer.WriteLineAsync("354 go on");
+                    var mail = "";
+                    while ((line = await reader.ReadLineAsync()) != ".")
+                    {
+                        mail += line + "\n";
+                    }
+                    Mails.Enqueue(mail);
+                }
+                await writer.WriteLineAsync("250 ok");
+            }
+            await writer.WriteLineAsync("221 bye");
+        }
     }
 
     public WebApplicationFactory<Program> With(string key, string value)
@@ -63,7 +105,8 @@ public class AppFixture : IDisposable
     public void Dispose()
     {
         Factory.Dispose();
-        _listener.Stop();
+        _sms.Stop();
+        _smtp.Stop();
         File.Delete(_dbPath);
     }
 }
