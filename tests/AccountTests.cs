@@ -248,8 +248,9 @@ public class AccountTests : IClassFixture<AppFixture>
         string guid = null;
         _app.Db(db =>
         {
-            id = db.Accounts.Single(x => x.UserName == phone).Id;
-            guid = db.Accounts.Single(x => x.UserName == phone).UserGuid.ToString();
+            var account = db.Accounts.Single(x => x.UserName == phone);
+            id = account.Id;
+            guid = account.UserGuid.ToString();
         });
 
         Assert.Equal(guid, (await send(HttpMethod.Get, "/" + id, jwt: _app.AdminJwt)).Body.GetProperty("data").GetProperty("userGuid").GetString());
