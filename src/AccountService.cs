@@ -82,7 +82,7 @@ namespace WebApi.Services
             }
             else if (_appSettings.RegisterWith == "phone")   // kiritm sıasında ki gibi parola oluşturuluyor
             {
-                String passwd = randomTokenString(3);
+                String passwd = randomTokenString(6);
                 account.PasswordHash = Crypto.ComputeSha256Hash(passwd);
                 account.Verified = DateTime.Now;
                 account.Phone = model.UserName;
@@ -107,7 +107,7 @@ namespace WebApi.Services
         {
             try
             {
-                if (!IsValidNumber(model.UserName))
+                if (_appSettings.RegisterWith != "email" && !IsValidNumber(model.UserName))
                 {
                     return new ErrorDataResult<AuthenticateResponse>(_localizer["UsernameError"].Value);
                 }
@@ -184,7 +184,7 @@ namespace WebApi.Services
 
                 var account = _context.Accounts.SingleOrDefault(x => x.UserName == model.UserName);
 
-                String passwd = randomTokenString(3);
+                String passwd = randomTokenString(6);
                 String smsBody;
                 if (account == null)
                 {
@@ -358,7 +358,7 @@ namespace WebApi.Services
                     return new ErrorResult(_localizer["WrongResetToken"].Value);
                 }
 
-                string newPasswd = randomTokenString(3);
+                string newPasswd = randomTokenString(6);
 
                 account.ResetToken = null;
                 account.ResetTokenExpires = null;
@@ -450,7 +450,7 @@ namespace WebApi.Services
                 account.AcceptTerms = 1;
                 account.UserGuid = Guid.NewGuid();
                 // hash password
-                string newPasswd = randomTokenString(3);
+                string newPasswd = randomTokenString(6);
                 account.PasswordHash = Crypto.ComputeSha256Hash(newPasswd);
 
                 // save account
@@ -672,7 +672,7 @@ namespace WebApi.Services
 
         public IDataResult<String> GetAccountGuidByUsername(String username)
         {
-            if (!IsValidNumber(username))
+            if (_appSettings.RegisterWith != "email" && !IsValidNumber(username))
             {
                 return new ErrorDataResult<String>(_localizer["UsernameError"].Value);
             }
@@ -691,7 +691,7 @@ namespace WebApi.Services
         public IDataResult<AccountResponse> GetAccountModelByUsername(String username)
         {
 
-            if (!IsValidNumber(username))
+            if (_appSettings.RegisterWith != "email" && !IsValidNumber(username))
             {
                 return new ErrorDataResult<AccountResponse>(_localizer["UsernameError"].Value);
             }
@@ -801,7 +801,7 @@ namespace WebApi.Services
             }
         }
 
-        private static Random random = new Random();
+        private static Random random = Random.Shared;
 
         public static string GenerateDeleteToken(int length)  // doğrulama kodu oluşturur
         {

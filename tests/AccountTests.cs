@@ -268,13 +268,24 @@ public class AccountTests : IClassFixture<AppFixture>
     }
 
     [Fact]
-    public async Task EmailRegistrationMailsTheVerificationCode()
+    public async Task EmailRegistrationMailsTheVerificationCodeAndAVerifiedAccountLogsIn()
     {
         var email = _app.With("AppSettings:RegisterWith", "email").CreateClient();
         Assert.Equal(HttpStatusCode.OK, (await send(HttpMethod.Post, "/register", new { userName = "a@b.c", password = "secret" }, client: email)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await send(HttpMethod.Post, "/register", new { userName = "d@e.f", password = "secret" }, client: email)).Status);
         string token = null;
-        _app.Db(db => token = db.Accounts.Single(x => x.UserName == "a@b.c").VerificationToken);
-        Assert.Contains("To: a@b.c", _app.Mails.Last());
-        Assert.Contains(token, _app.Mails.Last());
+        var hashes = new List<string>();
+        _app.Db(db =>
+        {
+            var account = db.Accounts.Single(x => x.UserName == "a@b.c");
+            token = account.VerificationToken;
+            account.Verified = DateTime.UtcNow; // as a verification of the mailed code would
+            hashes = db.Accounts.Where(x => x.UserName.Contains("@")).Select(x => x.PasswordHash).ToList();
+        });
+        Assert.Contains(token, _app.Mails.First(x => x.Contains("To: a@b.c")));
+        Assert.NotEqual(hashes[0], hashes[1]);
+
+        Assert.Equal(HttpStatusCode.OK, (await send(HttpMethod.Post, "/authenticate", new { userName = "a@b.c", password = "secret" }, client: email)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await send(HttpMethod.Get, "/by-username?username=a@b.c", jwt: _app.AdminJwt, client: email)).Status);
     }
 }

@@ -91,7 +91,7 @@ public class AppFixture : IDisposable
 
     public string Password(string phone)
     {
-        return Regex.Match(LastSms[phone], @"\b[0-9A-F]{6}\b").Value;
+        return Regex.Match(LastSms[phone], @"\b[0-9A-F]{12}\b").Value;
     }
 
     public void Db(Action<AuthenticationContext> change)
