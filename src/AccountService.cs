@@ -368,7 +368,7 @@ namespace WebApi.Services
                 _context.Accounts.Update(account);
                 _context.SaveChanges();
 
-                var tokenMessage = "" + newPasswd + "  Parolayı kullanarak giriş yapabilirsiniz.";
+                var tokenMessage = newPasswd + "  Parolayı kullanarak giriş yapabilirsiniz.";
                 if (_smsService.SendSMS(account.UserName, tokenMessage))
                 {
                     return new SuccessResult(_localizer["SmsSend"].Value);
@@ -637,7 +637,7 @@ namespace WebApi.Services
                     return new ErrorResult(_localizer["AccountNotFound"].Value);
                 }
 
-                string deleteToken = GenerateDeleteToken(5).ToString();
+                string deleteToken = GenerateDeleteToken(5);
                 account.ResetToken = deleteToken;
                 account.ResetTokenExpires = DateTime.Now.AddMinutes(10);
 
@@ -759,7 +759,7 @@ namespace WebApi.Services
             {
                 Subject = new ClaimsIdentity(new[] {
                     new Claim("guid", account.UserGuid.ToString()),
-                    new Claim("role", account.Role.ToString())
+                    new Claim("role", account.Role)
                     
                 }),
                 Expires = DateTime.UtcNow.AddYears(1),
