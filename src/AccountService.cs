@@ -191,7 +191,6 @@ namespace WebApi.Services
                     // map model to new account object
                     account = _mapper.Map<Account>(model);
 
-                    var isFirstAccount = _context.Accounts.Count() == 0;
                     account.Role = "User";
                     account.Created = DateTime.UtcNow;
                     account.VerificationToken = randomTokenString(3);
